@@ -83,7 +83,7 @@ public static class BackgroundDecisions {
            string.Equals(existing, recorded, StringComparison.OrdinalIgnoreCase);
 }
 public static class CanvasExpansion {
-    public static bool CanExpand(ToolKind tool) => tool is not (ToolKind.None or ToolKind.Crop or ToolKind.RedactFreehand or ToolKind.RedactRectangle);
+    public static bool CanExpand(ToolKind tool) => tool is not (ToolKind.Select or ToolKind.Crop or ToolKind.Pixelate);
 
     public static bool CanCreateArrow(Annotation o, RalberelDocument d, double zoom) =>
         o.Points.Count >= 2 && d.OutputPoint(o.Points[0]).DistanceTo(d.OutputPoint(o.Points[^1])) * zoom >= 8;
@@ -175,13 +175,13 @@ public sealed class CropSelection {
     public void Resize(CropHandle handle, PointD point) {
         if (!double.IsFinite(point.X) || !double.IsFinite(point.Y)) return;
         double left = Rect.X, right = Rect.X + Rect.Width, top = Rect.Y, bottom = Rect.Y + Rect.Height;
-        if (handle is CropHandle.NorthWest or CropHandle.West or CropHandle.SouthWest)
+        if (handle is CropHandle.TopLeft or CropHandle.Left or CropHandle.BottomLeft)
             left = Math.Min(right - Minimum.X, Math.Max(0, Math.Round(point.X, MidpointRounding.AwayFromZero)));
-        if (handle is CropHandle.NorthEast or CropHandle.East or CropHandle.SouthEast)
+        if (handle is CropHandle.TopRight or CropHandle.Right or CropHandle.BottomRight)
             right = Math.Max(left + Minimum.X, Math.Min(Limit.Width, Math.Round(point.X, MidpointRounding.AwayFromZero)));
-        if (handle is CropHandle.NorthWest or CropHandle.North or CropHandle.NorthEast)
+        if (handle is CropHandle.TopLeft or CropHandle.Top or CropHandle.TopRight)
             top = Math.Min(bottom - Minimum.Y, Math.Max(0, Math.Round(point.Y, MidpointRounding.AwayFromZero)));
-        if (handle is CropHandle.SouthWest or CropHandle.South or CropHandle.SouthEast)
+        if (handle is CropHandle.BottomLeft or CropHandle.Bottom or CropHandle.BottomRight)
             bottom = Math.Max(top + Minimum.Y, Math.Min(Limit.Height, Math.Round(point.Y, MidpointRounding.AwayFromZero)));
         Rect = new(left, top, right - left, bottom - top);
     }

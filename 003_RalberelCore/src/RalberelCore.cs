@@ -6,9 +6,6 @@ using System.Text.Json.Serialization;
 
 namespace Ralberel.Core;
 
-public enum ToolKind { Select, Arrow, Text, Rectangle, RoundedRectangle, Ellipse, Line, Pen, Highlight, Stamp, Pixelate, Crop }
-public enum CropHandle { TopLeft, Top, TopRight, Right, BottomRight, Bottom, BottomLeft, Left }
-
 public sealed class ProjectStore
 {
     private sealed record Manifest(int Version, Guid DocumentID, string Asset);
@@ -215,4 +212,33 @@ public sealed class RecoveryStore
             if (Directory.Exists(path)) Directory.Delete(path, true);
         }
     }
+}
+
+public sealed class AnnotationStyle {
+ public RgbaColor Color { get; set; } = RgbaColor.Pink;
+ public double Width { get; set; } = 6;
+ public double FontSize { get; set; } = 32;
+ public bool Filled { get; set; }
+}
+public sealed class Annotation {
+ public Guid Id { get; set; } = Guid.NewGuid();
+ public ToolKind Tool { get; set; }
+ public List<PointD> Points { get; set; } = new();
+ public AnnotationStyle Style { get; set; } = new();
+ [JsonIgnore] public RectD? TextBox => Tool == ToolKind.Text && Points.Count == 2 ? new RectD(Points[0], Points[1]) : null;
+ public string Text { get; set; } = "";
+ public string Stamp { get; set; } = "✓";
+ /// <summary>
+ /// Text with two points uses its stored box; otherwise text and stamps estimate their size from
+ /// FontSize. For example, one line of 5 chars at 32 gives a box 160 wide and 41.6 high.
+ /// </summary>
+ [JsonIgnore] public RectD Bounds { get { if(Points.Count==0) return new(0,0,0,0); if(TextBox is { }box) return box; var p=Points[0];
+   if(Tool==ToolKind.Text){var lines=Text.Split('\n');return new(p.X,p.Y,Math.Max(Style.FontSize,lines.Max(x=>x.Length)*Style.FontSize),lines.Length*Style.FontSize*1.3);} if(Tool==ToolKind.Stamp){var d=Style.FontSize*1.8;return new(p.X,p.Y,d+Text.Length*Style.FontSize*.7,d*1.4);} var left=Points.Min(x=>x.X);var top=Points.Min(x=>x.Y);return new(left,top,Points.Max(x=>x.X)-left,Points.Max(x=>x.Y)-top);} }
+ /// <summary>
+ /// Stroke tools hit-test against the distance to each segment, widened by the stroke width. A
+ /// zero-length segment projects onto its start point, which avoids dividing by zero. Other tools
+ /// hit-test against their bounds instead.
+ /// </summary>
+ public bool Hit(PointD p,double tolerance) { if(Tool is ToolKind.Arrow or ToolKind.Line or ToolKind.Pen or ToolKind.Highlight) { for(int i=1;i<Points.Count;i++){var a=Points[i-1];var b=Points[i];var dx=b.X-a.X;var dy=b.Y-a.Y;var ls=dx*dx+dy*dy;var t=ls==0?0:Math.Clamp(((p.X-a.X)*dx+(p.Y-a.Y)*dy)/ls,0,1);if(p.DistanceTo(new(a.X+t*dx,a.Y+t*dy))<=tolerance+Style.Width)return true;}return false;} return Bounds.Contains(p,tolerance);} 
+ public void Move(PointD delta) { for(int i=0;i<Points.Count;i++)Points[i]+=delta; }
 }
