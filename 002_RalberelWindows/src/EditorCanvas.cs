@@ -44,7 +44,7 @@ public sealed class EditorCanvas : FrameworkElement
   Cursor = Tool switch
   {
    ToolKind.Text => Cursors.IBeam,
-   ToolKind.Pen or ToolKind.Highlighter => Cursors.Pen,
+   ToolKind.Pen or ToolKind.Highlight => Cursors.Pen,
    ToolKind.Select or ToolKind.Arrow => Cursors.Arrow,
    _ => Cursors.Cross
   };
@@ -191,6 +191,8 @@ public sealed class EditorCanvas : FrameworkElement
    &&!System.Windows.Input.Keyboard.IsKeyDown(System.Windows.Input.Key.LeftAlt)) return;
   e.Handled=true; _editTextOnClick=false; _moved=false; _viewStart=p; _sourceStart=SourcePoint(p); _dragging=true; CaptureMouse();
   if(System.Windows.Input.Keyboard.IsKeyDown(System.Windows.Input.Key.LeftAlt)){_pan=true;_panStart=p;Cursor=Cursors.Hand;return;}
+  // The eraser removes the topmost annotation under the press and draws nothing.
+  if(Tool==ToolKind.Eraser){_dragging=false;ReleaseMouseCapture();if(Document.Objects.AsEnumerable().Reverse().FirstOrDefault(o=>WindowsRenderer.Hit(o,_sourceStart,Document,Zoom)) is {} erased){var next=Document.Clone();next.Objects.RemoveAll(o=>o.Id==erased.Id);Commit?.Invoke("刪除標註",next);}return;}
   // A handle press resizes and a press inside the rect moves it. Anywhere else starts a new 1×1
   // rect at the press, which keeps the minimum from being undercut.
   if(Tool==ToolKind.Crop&&CropRect is {} c){_cropStart=c;_cropHandle=FindCropHandle(p);var q=new Rect(CropView(new(c.X,c.Y)),CropView(new(c.X+c.Width,c.Y+c.Height)));_cropMove=_cropHandle==null&&q.Contains(p);if(!_cropMove&&_cropHandle==null){var s=OutputPoint(p);CropRect=new(s.X,s.Y,1,1); _cropStart=CropRect.Value;}return;}
@@ -245,7 +247,7 @@ public sealed class EditorCanvas : FrameworkElement
    }
   }
   else Draft.Move(s-_sourceStart);}
-  else if(Draft.Tool is ToolKind.Pen or ToolKind.Highlighter)Draft.Points.Add(s);
+  else if(Draft.Tool is ToolKind.Pen or ToolKind.Highlight)Draft.Points.Add(s);
   else Draft.Points[^1]=s;
   InvalidateVisual();
  }
@@ -258,7 +260,7 @@ public sealed class EditorCanvas : FrameworkElement
   if(Draft is {} o){if(_original==null&&o.Tool==ToolKind.Arrow)o.Points[^1]=SourcePoint(e.GetPosition(this));
    // Edits need 1 view px of travel and shapes need 2. Pens need more than two points and an 8
    // view px path, for example a path of 4 at zoom 2.
-   var distance=(_viewStart-e.GetPosition(this)).Length; var create=_original!=null?distance>=1:(o.Tool==ToolKind.Arrow?CanvasExpansion.CanCreateArrow(o,Document,Zoom):o.Tool is ToolKind.Pen or ToolKind.Highlighter?o.Points.Count>2&&PathLength(o,Document)*Zoom>=8:distance>=2);
+   var distance=(_viewStart-e.GetPosition(this)).Length; var create=_original!=null?distance>=1:(o.Tool==ToolKind.Arrow?CanvasExpansion.CanCreateArrow(o,Document,Zoom):o.Tool is ToolKind.Pen or ToolKind.Highlight?o.Points.Count>2&&PathLength(o,Document)*Zoom>=8:distance>=2);
    // A plain click on already selected text opens the editor instead of committing a no-op.
    if (!create && _editTextOnClick && !_moved && _original?.Tool == ToolKind.Text && _handle is null)
    {

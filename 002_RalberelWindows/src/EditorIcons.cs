@@ -45,8 +45,8 @@ internal static class EditorIcons
         Ralberel.Core.ToolKind.RoundedRectangle => "M 8 5 L 16 5 Q 20 5 20 9 L 20 16 Q 20 20 16 20 L 8 20 Q 4 20 4 16 L 4 9 Q 4 5 8 5 Z",
         Ralberel.Core.ToolKind.Ellipse => "M 21 12 A 9 8 0 1 1 3 12 A 9 8 0 1 1 21 12 Z",
         Ralberel.Core.ToolKind.Pen => "M 4 17 L 3 21 L 8 20 L 21 7 L 17 3 Z M 14 6 L 18 10 M 4 17 L 8 20",
-        Ralberel.Core.ToolKind.Marker => "M 5 14 L 14 4 L 21 11 L 12 20 Z M 5 14 L 3 20 L 8 22 L 12 20 M 3 23 L 19 23",
-        Ralberel.Core.ToolKind.Blur => "M 3 3 L 10 3 L 10 10 L 3 10 Z M 14 3 L 21 3 L 21 10 L 14 10 Z M 3 14 L 10 14 L 10 21 L 3 21 Z M 14 14 L 21 14 L 21 21 L 14 21 Z",
+        Ralberel.Core.ToolKind.Highlight => "M 5 14 L 14 4 L 21 11 L 12 20 Z M 5 14 L 3 20 L 8 22 L 12 20 M 3 23 L 19 23",
+        Ralberel.Core.ToolKind.Pixelate => "M 3 3 L 10 3 L 10 10 L 3 10 Z M 14 3 L 21 3 L 21 10 L 14 10 Z M 3 14 L 10 14 L 10 21 L 3 21 Z M 14 14 L 21 14 L 21 21 L 14 21 Z",
         Ralberel.Core.ToolKind.Crop => "M 7 2 L 7 17 L 22 17 M 2 7 L 17 7 L 17 22 M 7 17 L 21 3",
         _ => "M 4 12 L 20 12"
     };

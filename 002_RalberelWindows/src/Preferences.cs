@@ -1,3 +1,4 @@
+using System.IO;
 using System.Text.Json;
 using Ralberel.Core;
 
@@ -20,8 +21,8 @@ public sealed class Preferences
         [ToolKind.Ellipse] = "U",
         [ToolKind.Eraser] = "E",
         [ToolKind.Pen] = "P",
-        [ToolKind.Highlighter] = "H",
-        [ToolKind.Number] = "X",
+        [ToolKind.Highlight] = "H",
+        [ToolKind.Stamp] = "X",
         [ToolKind.Pixelate] = "C"
     };
     public string GlobalCaptureKey { get; set; } = "";

@@ -87,19 +87,23 @@ public static class WindowsRenderer
         }
         return o.Bounds;
     }
+    /// <summary>
+    /// Grows the canvas to hold the annotation as it is drawn.
+    /// </summary>
+    public static void ExpandCanvas(RalberelDocument document, Annotation o) => CanvasExpansion.Expand(document, o, Bounds(o));
     public static PointD[] Handles(Annotation o)
     {
-        if (o.Tool == ToolKind.Counter) return [];
+        if (o.Tool == ToolKind.Stamp) return [];
         if (o.Tool is ToolKind.Arrow or ToolKind.Line) return o.Points.Count >= 2 ? [o.Points[0], o.Points[^1]] : [];
         var b = Bounds(o); return o.Tool == ToolKind.Text ? b.Corners : [b.Corners[0], b.Corners[2]];
     }
     public static bool Hit(Annotation o, PointD source, RalberelDocument document, double zoom)
     {
-        if (o.Tool == ToolKind.Counter) return false;
+        if (o.Tool == ToolKind.Stamp) return false;
         // Hit-testing takes place in output space. The tolerance is 10 screen pixels divided by
         // zoom, so it stays the same size on screen.
         var p = document.OutputPoint(source); var tolerance = 10 / zoom;
-        if (o.Tool is ToolKind.Arrow or ToolKind.Pen or ToolKind.Highlighter or ToolKind.Line)
+        if (o.Tool is ToolKind.Arrow or ToolKind.Pen or ToolKind.Highlight or ToolKind.Line)
         {
             PointD[] points = o.Tool == ToolKind.Arrow ? ArrowPoints(o) : [.. o.Points];
             for (int i = 1; i < points.Length; i++)
@@ -109,7 +113,7 @@ public static class WindowsRenderer
                 var t = l2 == 0 ? 0 : Math.Clamp(((p.X-a.X)*dx+(p.Y-a.Y)*dy)/l2, 0, 1);
                 // The highlighter's reach is scaled by 4 because it is drawn with a pen four times
                 // the stroke width.
-                if (p.DistanceTo(new PointD(a.X+dx*t,a.Y+dy*t)) <= tolerance + o.Style.Width*(o.Tool == ToolKind.Highlighter ? 4 : 1)) return true;
+                if (p.DistanceTo(new PointD(a.X+dx*t,a.Y+dy*t)) <= tolerance + o.Style.Width*(o.Tool == ToolKind.Highlight ? 4 : 1)) return true;
             }
             return false;
         }
@@ -155,12 +159,16 @@ public static class WindowsRenderer
         // crop applied by OutputPoint follows from this one transform.
         var bl = d.OutputPoint(new PointD(0, 0)); var tr = d.OutputPoint(new PointD(1, 0)); var br = d.OutputPoint(new PointD(0, 1));
         dc.PushTransform(new MatrixTransform(tr.X - bl.X, tr.Y - bl.Y, br.X - bl.X, br.Y - bl.Y, bl.X, bl.Y));
+        // Once the canvas has grown, only ImageClip of the picture shows, so pixels cropped away
+        // earlier stay hidden; the marks are not clipped.
+        if (d.ImageClip is { } clip) dc.PushClip(new RectangleGeometry(RectOf(clip)));
         dc.DrawImage(source, new Rect(0, 0, d.SourceWidth, d.SourceHeight));
         // Pixelate areas are drawn before the other marks so that arrows and text on top stay
         // readable. Each one samples the decoded image, so pixelated areas do not pick up marks,
         // and neither do overlapping pixelate areas.
         foreach (var o in d.Objects.Where(o => o.Tool == ToolKind.Pixelate && o.Id != draft?.Id)) DrawPixelate(dc, source, o);
         if (draft?.Tool == ToolKind.Pixelate) DrawPixelate(dc, source, draft);
+        if (d.ImageClip is not null) dc.Pop();
         // The draft is skipped here when it shares an Id with a stored object, so the version
         // being edited is drawn once, on top, and not twice.
         foreach (var o in d.Objects.Where(o => o.Tool != ToolKind.Pixelate && o.Id != draft?.Id)) DrawAnnotation(dc, o);
@@ -207,10 +215,10 @@ public static class WindowsRenderer
             case ToolKind.Rectangle: dc.DrawRectangle(o.Style.Filled ? brush : null, o.Style.Filled ? null : pen, r); break;
             case ToolKind.RoundedRectangle: dc.DrawRoundedRectangle(o.Style.Filled ? brush : null, o.Style.Filled ? null : pen, r, Math.Min(20, r.Width/4), Math.Min(20, r.Height/4)); break;
             case ToolKind.Ellipse: dc.DrawEllipse(o.Style.Filled ? brush : null, o.Style.Filled ? null : pen, new Point(r.X + r.Width/2, r.Y + r.Height/2), r.Width/2, r.Height/2); break;
-            case ToolKind.Line: case ToolKind.Pen: case ToolKind.Highlighter:
+            case ToolKind.Line: case ToolKind.Pen: case ToolKind.Highlight:
                 if (o.Points.Count >= 2)
                 {
-                    if (o.Tool == ToolKind.Highlighter) pen = new Pen(new SolidColorBrush(ColorOf(o.Style.Color).withAlpha(0.28)), o.Style.Width * 4)
+                    if (o.Tool == ToolKind.Highlight) pen = new Pen(new SolidColorBrush(ColorOf(o.Style.Color).withAlpha(0.28)), o.Style.Width * 4)
                     { StartLineCap = PenLineCap.Flat, EndLineCap = PenLineCap.Flat, LineJoin = PenLineJoin.Round };
                     var g = new StreamGeometry();
                     using (var ctx = g.Open())
@@ -235,7 +243,7 @@ public static class WindowsRenderer
                 }
                 break;
             case ToolKind.Text: TextLayout.Draw(dc, o); break;
-            case ToolKind.Counter:
+            case ToolKind.Stamp:
                 double size=o.Style.FontSize*1.8;
                 dc.DrawGeometry(brush,null,Polygon([new PointD(p.X+size*.4,p.Y+size*.8) ,new PointD(p.X+size*.25,p.Y+size*1.4),new PointD(p.X+size*.75,p.Y+size*.8)]));
                 dc.DrawEllipse(brush,null,new Point(p.X+size/2,p.Y+size/2),size/2,size/2);
