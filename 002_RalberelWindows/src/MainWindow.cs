@@ -57,6 +57,7 @@ public sealed partial class MainWindow : Window
         preferences = Preferences.Load(PreferencesPath);
         Title = "Ralberel"; Width = 1200; Height = 800; MinWidth = 640; MinHeight = 420;
         canvas.CurrentStyle = CopyStyle(preferences.Style);
+        InitializeFiles();
 
         BuildToolbar();
         BuildCropBar();
@@ -98,9 +99,6 @@ public sealed partial class MainWindow : Window
         UpdateUndo();
     }
 
-    /// <summary>Opens an image file.</summary>
-    public void Open(string path) => Guard(() => LoadImage(File.ReadAllBytes(path), Path.GetFileName(path)));
-
     /// <summary>A later start handed its arguments over: show the window and open the first path.</summary>
     public void ReceiveForwarded(string[] args)
     {
@@ -125,8 +123,9 @@ public sealed partial class MainWindow : Window
 
     void BuildToolbar()
     {
-        AddButton(EditorIcons.Open, "開啟", "開啟圖片 (Ctrl+O)", OpenDialog);
+        AddButton(EditorIcons.Open, "開啟", "開啟圖片或專案 (Ctrl+O)", OpenDialog);
         AddButton(EditorIcons.Paste, "貼上", "貼上圖片 (Ctrl+V)", Paste);
+        AddFileButtons();
         AddSeparator();
         foreach (var tool in Enum.GetValues<ToolKind>())
         {
@@ -244,9 +243,11 @@ public sealed partial class MainWindow : Window
     void SetDocument(RalberelDocument document, byte[] source)
     {
         FinishText(false);
+        if (history?.Document.Id is { } previous && previous != document.Id) RemoveCheckpoints(previous);
         var next = new DocumentHistory(document);
         canvas.SetDocument(next.Document, source);
         history = next;
+        projectPath = null;
         zoomFactor = 1;
         pasteSequence.Reset();
         Title = document.Name + " - Ralberel";
@@ -274,6 +275,7 @@ public sealed partial class MainWindow : Window
         canvas.Refresh(history.Document);
         Fit();
         UpdateUndo();
+        ScheduleCheckpoint();
     }
 
     void Undo() { if (history?.UndoName is null) return; FinishText(false); history.Undo(); AfterChange(); }
@@ -349,7 +351,7 @@ public sealed partial class MainWindow : Window
 
     void OpenDialog()
     {
-        var dialog = new Microsoft.Win32.OpenFileDialog { Title = "開啟圖片", Filter = "圖片|*.png;*.jpg;*.jpeg;*.bmp;*.gif;*.tif;*.tiff|所有檔案|*.*" };
+        var dialog = new Microsoft.Win32.OpenFileDialog { Title = "開啟圖片或專案", Filter = "圖片或專案|*.png;*.jpg;*.jpeg;*.bmp;*.gif;*.tif;*.tiff;manifest.json|Ralberel 專案|manifest.json|所有檔案|*.*" };
         if (dialog.ShowDialog(this) == true) Open(dialog.FileName);
     }
 
@@ -425,6 +427,9 @@ public sealed partial class MainWindow : Window
                 Key.Y => Redo,
                 Key.D => DuplicateSelected,
                 Key.C when SelectedAnnotation is { } selected => () => CopySelected(selected),
+                Key.C => CopyPicture,
+                Key.S => SaveProject,
+                Key.E => Export,
                 _ => null,
             };
             if (run is null) return;
