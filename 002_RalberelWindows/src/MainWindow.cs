@@ -58,6 +58,8 @@ public sealed partial class MainWindow : Window
         Title = "Ralberel"; Width = 1200; Height = 800; MinWidth = 640; MinHeight = 420;
         canvas.CurrentStyle = CopyStyle(preferences.Style);
         InitializeFiles();
+        InitializeCapture();
+        AddMoreItems();
 
         BuildToolbar();
         BuildCropBar();
@@ -123,6 +125,7 @@ public sealed partial class MainWindow : Window
 
     void BuildToolbar()
     {
+        AddCaptureButtons();
         AddButton(EditorIcons.Open, "開啟", "開啟圖片或專案 (Ctrl+O)", OpenDialog);
         AddButton(EditorIcons.Paste, "貼上", "貼上圖片 (Ctrl+V)", Paste);
         AddFileButtons();
@@ -152,7 +155,6 @@ public sealed partial class MainWindow : Window
         redoButton = AddButton(EditorIcons.Redo, "", "", Redo);
         AddSeparator();
         var more = AddButton(EditorIcons.More, "", "更多", () => { });
-        more.ContextMenu = moreMenu;
         more.Click += (_, _) => { moreMenu.PlacementTarget = more; moreMenu.IsOpen = true; };
     }
 

@@ -36,6 +36,16 @@ public sealed class Preferences
     {
         if (!File.Exists(path)) return new();
         var preferences = JsonSerializer.Deserialize<Preferences>(File.ReadAllText(path), RalberelJson.Options) ?? throw new InvalidDataException("偏好設定無效。");
+        preferences.Validate();
+        return preferences;
+    }
+
+    /// <summary>
+    /// The rules Load applies, also used by the settings window before it saves.
+    /// </summary>
+    public void Validate()
+    {
+        var preferences = this;
         if (!double.IsFinite(preferences.Style.Width) || preferences.Style.Width < 1 || preferences.Style.Width > 64 ||
             !double.IsFinite(preferences.Style.FontSize) || preferences.Style.FontSize < .1 || preferences.Style.FontSize > 512 ||
             !preferences.Style.Color.IsValid) throw new InvalidDataException("樣式設定無效。");
@@ -55,7 +65,6 @@ public sealed class Preferences
         if (preferences.GlobalCaptureVirtualKey != 0 && BackgroundDecisions.ShortcutError(
                 preferences.GlobalCaptureVirtualKey, preferences.GlobalCaptureModifiers, preferences.ToolKeys.Values) is { } error)
             throw new InvalidDataException("全域快捷鍵無效：" + error);
-        return preferences;
     }
 
     /// <summary>
