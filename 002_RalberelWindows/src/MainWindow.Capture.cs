@@ -54,12 +54,6 @@ public sealed partial class MainWindow
         chevron.Click += (_, _) => { modes.PlacementTarget = chevron; modes.IsOpen = true; };
     }
 
-    void AddMoreItems()
-    {
-        AddMenuItem(EditorIcons.Settings, "設定…", OpenSettings);
-        AddMenuItem(EditorIcons.Close, "結束 Ralberel", ExitProgram);
-    }
-
     void AddMenuItem(string icon, string title, Action run)
     {
         var item = new MenuItem { Header = title, Icon = EditorIcons.Glyph(icon, 16) };

@@ -59,7 +59,9 @@ public sealed partial class MainWindow : Window
         canvas.CurrentStyle = CopyStyle(preferences.Style);
         InitializeFiles();
         InitializeCapture();
-        AddMoreItems();
+        AddMenuItem(EditorIcons.Settings, "設定…", OpenSettings);
+        InitializeUpdates();
+        AddMenuItem(EditorIcons.Close, "結束 Ralberel", ExitProgram);
 
         BuildToolbar();
         BuildCropBar();
@@ -69,6 +71,7 @@ public sealed partial class MainWindow : Window
         var root = new DockPanel();
         DockPanel.SetDock(toolbar, Dock.Top); root.Children.Add(toolbar);
         DockPanel.SetDock(cropBar, Dock.Top); root.Children.Add(cropBar);
+        DockPanel.SetDock(updateBar, Dock.Bottom); root.Children.Add(updateBar);
         root.Children.Add(scroller);
         Content = root;
 
