@@ -104,9 +104,13 @@ public sealed partial class MainWindow : Window
         UpdateUndo();
     }
 
-    /// <summary>A later start handed its arguments over: show the window and open the first path.</summary>
+    /// <summary>
+    /// A later start handed its arguments over: show the window and open the first path. A
+    /// forwarded background start (launch at login) changes nothing.
+    /// </summary>
     public void ReceiveForwarded(string[] args)
     {
+        if (args is ["--background"]) return;
         if (!IsVisible) Show();
         if (WindowState == WindowState.Minimized) WindowState = WindowState.Normal;
         Activate();
