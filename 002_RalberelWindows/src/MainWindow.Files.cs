@@ -75,8 +75,7 @@ public sealed partial class MainWindow
             var document = history.Document;
             store.Save(new StoredProject(document, canvas.Source, RenderCurrent()), path);
             projectPath = path;
-            checkpointTimer.Stop();
-            recovery.Remove(document.Id);
+            RemoveCheckpoints(document.Id);
         });
     }
 
