@@ -83,9 +83,7 @@ public sealed partial class MainWindow
     {
         if (message != 0x0312 || wParam != HotkeyId) return 0;
         handled = true;
-        if (!IsVisible) Show();
-        if (WindowState == WindowState.Minimized) WindowState = WindowState.Normal;
-        Activate();
+        ShowAndActivate();
         Capture(CaptureMode.Crosshair);
         return 0;
     }

@@ -168,6 +168,6 @@ public sealed partial class MainWindow
     void OnExit()
     {
         checkpointTimer.Stop();
-        if (!keepCheckpoint && history is not null) RemoveCheckpoints(history.Document.Id);
+        if (!keepCheckpoint && canvas.Document is { } document) RemoveCheckpoints(document.Id);
     }
 }

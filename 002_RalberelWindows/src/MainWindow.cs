@@ -111,10 +111,15 @@ public sealed partial class MainWindow : Window
     public void ReceiveForwarded(string[] args)
     {
         if (args is ["--background"]) return;
+        ShowAndActivate();
+        if (args.FirstOrDefault(a => !a.StartsWith("--", StringComparison.Ordinal)) is { } path) Open(path);
+    }
+
+    void ShowAndActivate()
+    {
         if (!IsVisible) Show();
         if (WindowState == WindowState.Minimized) WindowState = WindowState.Normal;
         Activate();
-        if (args.FirstOrDefault(a => !a.StartsWith("--", StringComparison.Ordinal)) is { } path) Open(path);
     }
 
     /// <summary>Creates the window handle without showing the window.</summary>
@@ -252,7 +257,7 @@ public sealed partial class MainWindow : Window
     void SetDocument(RalberelDocument document, byte[] source)
     {
         FinishText(false);
-        if (history?.Document.Id is { } previous && previous != document.Id) RemoveCheckpoints(previous);
+        if (canvas.Document?.Id is { } previous && previous != document.Id) RemoveCheckpoints(previous);
         var next = new DocumentHistory(document);
         canvas.SetDocument(next.Document, source);
         history = next;
