@@ -173,8 +173,18 @@ public sealed class RecoveryStore
                 Directory.Move(path, quarantined);
             }
             // Only a checkpoint that loaded is copied to the previous slot. A quarantined copy
-            // never overwrites the previous one.
-            if (current is not null) store.Save(current, previous);
+            // never overwrites the previous one; a damaged previous slot is quarantined too, since
+            // Save refuses to replace a package that does not load.
+            if (current is not null)
+            {
+                try { if (Directory.Exists(previous)) _ = store.Load(previous); }
+                catch (Exception ex) when (ex is InvalidDataException or JsonException or FileNotFoundException or DirectoryNotFoundException)
+                {
+                    Directory.CreateDirectory(Path.Combine(Root, "quarantine"));
+                    Directory.Move(previous, Path.Combine(Root, "quarantine", name + ".previous-" + Guid.NewGuid().ToString("N") + ".ralberel"));
+                }
+                store.Save(current, previous);
+            }
         }
         try { store.Save(project, path); }
         catch

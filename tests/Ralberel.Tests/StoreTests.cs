@@ -115,6 +115,13 @@ public class StoreTests
         Assert.Equal("third", store.Load(Path.Combine(recovery.Root, name + ".ralberel")).Document.Name);
         Assert.Single(store.Load(Path.Combine(recovery.Root, name + ".previous.ralberel")).Document.Objects);
 
+        File.Delete(Path.Combine(recovery.Root, name + ".previous.ralberel", "document.json"));
+        project.Document.Name = "fourth";
+        recovery.Checkpoint(project);
+        Assert.Equal(2, Directory.GetDirectories(Path.Combine(recovery.Root, "quarantine")).Length);
+        Assert.Equal("fourth", store.Load(Path.Combine(recovery.Root, name + ".ralberel")).Document.Name);
+        Assert.Equal("third", store.Load(Path.Combine(recovery.Root, name + ".previous.ralberel")).Document.Name);
+
         var current = Path.Combine(recovery.Root, name + ".ralberel");
         Directory.Move(current, Path.Combine(recovery.Root, ".ralberel-backup-" + name + ".ralberel-" + 1L.ToString("D19") + "-z"));
         Assert.Contains(current, recovery.Entries());
