@@ -183,7 +183,7 @@ public static class WindowsRenderer
         int x = (int)Math.Floor(rect.X), y = (int)Math.Floor(rect.Y);
         // The crop is kept inside the image after rounding outward. A pixelate area entirely off
         // the image gives w or h ≤ 0 and draws nothing.
-        int w = Math.Min(baseImage.PixelWidth - x, (int)Math.Ceiling(rect.Width)), h = Math.Min(baseImage.PixelHeight - y, (int)Math.Ceiling(rect.Height));
+        int w = Math.Min(baseImage.PixelWidth - x, (int)Math.Ceiling(rect.X + rect.Width) - x), h = Math.Min(baseImage.PixelHeight - y, (int)Math.Ceiling(rect.Y + rect.Height) - y);
         if (w <= 0 || h <= 0) return;
         var crop = new FormatConvertedBitmap(new CroppedBitmap(baseImage, new Int32Rect(x, y, w, h)), PixelFormats.Bgra32, null, 0);
         var px = new byte[w * h * 4]; crop.CopyPixels(px, w * 4, 0);
