@@ -236,7 +236,9 @@ public sealed class UpdateCoordinator : IDisposable
         if (disposed) { return; }
         disposed = true;
         // Cancelling the lifetime token aborts any check or download in progress. The gate and
-        // token source are not disposed, so late finally blocks can still release the gate.
+        // token source are not disposed, so late finally blocks can still release the gate; the
+        // source from the last check is.
         lifetime.Cancel();
+        source?.Dispose();
     }
 }
