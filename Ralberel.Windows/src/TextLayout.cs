@@ -23,10 +23,10 @@ public static Annotation Fit(Annotation o)
 public static Annotation Resize(Annotation o,int corner,PointD to)
 { var bounds=WindowsRenderer.Bounds(o); var anchor=bounds.Corners[(corner+2)%4];
   bool xLeft = corner is 0 or 3, yTop = corner is 0 or 1;
-  // The dragged edge stays at least 8 and at most 16000 units from the anchor, so the box never
+  // The dragged edge stays at least 8 and at most MaximumSide units from the anchor, so the box never
   // collapses or flips.
-  double x=xLeft?Math.Min(anchor.X-8,Math.Max(anchor.X-16000,to.X)):Math.Max(anchor.X+8,Math.Min(anchor.X+16000,to.X));
-  double y=yTop?Math.Min(anchor.Y-8,Math.Max(anchor.Y-16000,to.Y)):Math.Max(anchor.Y+8,Math.Min(anchor.Y+16000,to.Y));
+  double x=xLeft?Math.Min(anchor.X-8,Math.Max(anchor.X-RalberelDocument.MaximumSide,to.X)):Math.Max(anchor.X+8,Math.Min(anchor.X+RalberelDocument.MaximumSide,to.X));
+  double y=yTop?Math.Min(anchor.Y-8,Math.Max(anchor.Y-RalberelDocument.MaximumSide,to.Y)):Math.Max(anchor.Y+8,Math.Min(anchor.Y+RalberelDocument.MaximumSide,to.Y));
   var r=new RectD(anchor,new PointD(x,y)); o.Points=[r.Corners[0],r.Corners[2]]; return Fit(o); }
 public static void Draw(DrawingContext dc,Annotation o)
 { if(o.Points.Count==0)return; var box=o.TextBox; var size=o.Style.FontSize; var pad=Padding(size);

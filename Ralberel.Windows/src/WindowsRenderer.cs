@@ -16,8 +16,8 @@ public static class WindowsRenderer
         // image (48M pixels) is rejected, although each side passes. The long cast stops the
         // product from overflowing int.
         if (frame.PixelWidth < 1 || frame.PixelHeight < 1 ||
-            frame.PixelWidth > 16_000 || frame.PixelHeight > 16_000 ||
-            (long)frame.PixelWidth * frame.PixelHeight > 40_000_000)
+            frame.PixelWidth > RalberelDocument.MaximumSide || frame.PixelHeight > RalberelDocument.MaximumSide ||
+            (long)frame.PixelWidth * frame.PixelHeight > RalberelDocument.MaximumPixels)
             throw new InvalidDataException("圖片尺寸超出上限。");
         BitmapSource source = frame;
         var profiles = frame.ColorContexts;

@@ -5,6 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
+using Ralberel.Core;
 
 namespace Ralberel.Windows.Services;
 
@@ -155,7 +156,7 @@ public sealed class WindowsCaptureService : ICaptureService
         // Limits are checked before any allocation. At most 40,000,000 pixels gives a
         // 160,000,000-byte buffer, which keeps width * height * 4 within int range. For example,
         // 16000 × 2500 passes, but 16000 × 16000 fails the area limit.
-        if (width <= 0 || height <= 0 || width > 16000 || height > 16000 || (long)width * height > 40_000_000)
+        if (width <= 0 || height <= 0 || width > RalberelDocument.MaximumSide || height > RalberelDocument.MaximumSide || (long)width * height > RalberelDocument.MaximumPixels)
         {
             throw new IOException("擷取超過支援的 40MP／16000 像素限制。");
         }
