@@ -129,8 +129,8 @@ public sealed class EditorCanvas : FrameworkElement
   {
    var hero=TextLayout.Make("截圖、標註，然後分享。",Brushes.White,26,double.PositiveInfinity);
    dc.DrawText(hero,new Point((ActualWidth-hero.Width)/2,ActualHeight/2-55));
-   var e = TextLayout.Make("螢幕速拍  ·  開啟圖片  ·  Ctrl+V 貼上\n也可以把圖片拖到這裡", Brushes.Gray, 14, double.PositiveInfinity);
-   dc.DrawText(e, new Point((ActualWidth-e.Width)/2, ActualHeight/2)); return;
+   var hint = TextLayout.Make("螢幕速拍  ·  開啟圖片  ·  Ctrl+V 貼上\n也可以把圖片拖到這裡", Brushes.Gray, 14, double.PositiveInfinity);
+   dc.DrawText(hint, new Point((ActualWidth-hint.Width)/2, ActualHeight/2)); return;
   }
   var image = ImageRect; dc.DrawRectangle(Brushes.White, null, image);
   dc.PushClip(new RectangleGeometry(image));

@@ -2,7 +2,7 @@ using Ralberel.Core; using System.Windows; using System.Windows.Media;
 namespace Ralberel.Windows;
 public static class TextLayout
 {
-public static Brush Format(double size, RgbaColor color) => new SolidColorBrush(WindowsRenderer.ColorOf(color));
+public static Brush BrushOf(double size, RgbaColor color) => new SolidColorBrush(WindowsRenderer.ColorOf(color));
 /// <summary>
 /// Empty text is measured as a space, and a trailing newline gets a space, so the last line still
 /// has height.
@@ -30,7 +30,7 @@ public static Annotation Resize(Annotation o,int corner,PointD to)
   var r=new RectD(anchor,new PointD(x,y)); o.Points=[r.Corners[0],r.Corners[2]]; return Fit(o); }
 public static void Draw(DrawingContext dc,Annotation o)
 { if(o.Points.Count==0)return; var box=o.TextBox; var size=o.Style.FontSize; var pad=Padding(size);
-  var fmt=Make(o.Text,Format(size,o.Style.Color),size,box is null?double.PositiveInfinity:box.Value.Width-pad*2);
+  var fmt=Make(o.Text,BrushOf(size,o.Style.Color),size,box is null?double.PositiveInfinity:box.Value.Width-pad*2);
   var p=box is null?WindowsRenderer.PointOf(o.Points[0]):new Point(box.Value.X+pad,box.Value.Y+pad);
   // Boxed text is clipped to its box; Pop at the end must match this push.
   if(box is {} b)dc.PushClip(new RectangleGeometry(WindowsRenderer.RectOf(b)));

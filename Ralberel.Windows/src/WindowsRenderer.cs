@@ -82,7 +82,7 @@ public static class WindowsRenderer
         // height is at least 1.2 × the font size, so empty text can still be hit.
         if (o.Tool == ToolKind.Text && o.TextBox is null && o.Points.Count > 0)
         {
-            var brush = TextLayout.Format(o.Style.FontSize, o.Style.Color); var fs = TextLayout.Make(o.Text, brush, o.Style.FontSize, double.PositiveInfinity);
+            var brush = TextLayout.BrushOf(o.Style.FontSize, o.Style.Color); var fs = TextLayout.Make(o.Text, brush, o.Style.FontSize, double.PositiveInfinity);
             return new RectD(o.Points[0].X, o.Points[0].Y, Math.Max(1, fs.Width), Math.Max(o.Style.FontSize * 1.2, fs.Height));
         }
         return o.Bounds;
@@ -118,19 +118,19 @@ public static class WindowsRenderer
             return false;
         }
         var corners = Bounds(o).Corners.Select(document.OutputPoint).ToArray();
-        var x = new RectD(corners.Min(v=>v.X), corners.Min(v=>v.Y), corners.Max(v=>v.X)-corners.Min(v=>v.X), corners.Max(v=>v.Y)-corners.Min(v=>v.Y));
-        if (o.Tool is ToolKind.Text or ToolKind.Pixelate || o.Style.Filled) return x.Contains(p, tolerance);
+        var box = new RectD(corners.Min(v=>v.X), corners.Min(v=>v.Y), corners.Max(v=>v.X)-corners.Min(v=>v.X), corners.Max(v=>v.Y)-corners.Min(v=>v.Y));
+        if (o.Tool is ToolKind.Text or ToolKind.Pixelate || o.Style.Filled) return box.Contains(p, tolerance);
         if (o.Tool == ToolKind.Ellipse)
         {
-            var rx = Math.Max(1, x.Width / 2); var ry = Math.Max(1, x.Height / 2);
+            var rx = Math.Max(1, box.Width / 2); var ry = Math.Max(1, box.Height / 2);
             // This tests only the ellipse's outline band. A point well inside or outside an
             // unfilled ellipse does not hit.
-            return Math.Abs(Math.Pow((p.X-x.X-rx)/rx,2)+Math.Pow((p.Y-x.Y-ry)/ry,2)-1) < Math.Max(tolerance/rx,tolerance/ry)*2;
+            return Math.Abs(Math.Pow((p.X-box.X-rx)/rx,2)+Math.Pow((p.Y-box.Y-ry)/ry,2)-1) < Math.Max(tolerance/rx,tolerance/ry)*2;
         }
-        if (!x.Contains(p, tolerance)) return false;
+        if (!box.Contains(p, tolerance)) return false;
         // For unfilled boxes, only a band of tolerance plus stroke width along the edge counts as
         // a hit, so clicks in the hollow middle pass through to marks beneath.
-        var ink = new RectD(x.X+tolerance+o.Style.Width, x.Y+tolerance+o.Style.Width, Math.Max(0,x.Width-2*(tolerance+o.Style.Width)), Math.Max(0,x.Height-2*(tolerance+o.Style.Width)));
+        var ink = new RectD(box.X+tolerance+o.Style.Width, box.Y+tolerance+o.Style.Width, Math.Max(0,box.Width-2*(tolerance+o.Style.Width)), Math.Max(0,box.Height-2*(tolerance+o.Style.Width)));
         return !ink.Contains(p, 0);
     }
     public static byte[] Render(RalberelDocument document, byte[] source, bool jpeg = false, Annotation? draft = null)
@@ -157,8 +157,8 @@ public static class WindowsRenderer
         // The mapping of the source unit vectors (0,0), (1,0) and (0,1) gives the affine matrix,
         // so the image and every mark are drawn in source coordinates and any rotation, flip or
         // crop applied by OutputPoint follows from this one transform.
-        var bl = d.OutputPoint(new PointD(0, 0)); var tr = d.OutputPoint(new PointD(1, 0)); var br = d.OutputPoint(new PointD(0, 1));
-        dc.PushTransform(new MatrixTransform(tr.X - bl.X, tr.Y - bl.Y, br.X - bl.X, br.Y - bl.Y, bl.X, bl.Y));
+        var origin = d.OutputPoint(new PointD(0, 0)); var unitX = d.OutputPoint(new PointD(1, 0)); var unitY = d.OutputPoint(new PointD(0, 1));
+        dc.PushTransform(new MatrixTransform(unitX.X - origin.X, unitX.Y - origin.Y, unitY.X - origin.X, unitY.Y - origin.Y, origin.X, origin.Y));
         // Once the canvas has grown, only ImageClip of the picture shows, so pixels cropped away
         // earlier stay hidden; the marks are not clipped.
         if (d.ImageClip is { } clip) dc.PushClip(new RectangleGeometry(RectOf(clip)));
@@ -218,7 +218,7 @@ public static class WindowsRenderer
             case ToolKind.Line: case ToolKind.Pen: case ToolKind.Highlight:
                 if (o.Points.Count >= 2)
                 {
-                    if (o.Tool == ToolKind.Highlight) pen = new Pen(new SolidColorBrush(ColorOf(o.Style.Color).withAlpha(0.28)), o.Style.Width * 4)
+                    if (o.Tool == ToolKind.Highlight) pen = new Pen(new SolidColorBrush(ColorOf(o.Style.Color).WithAlpha(0.28)), o.Style.Width * 4)
                     { StartLineCap = PenLineCap.Flat, EndLineCap = PenLineCap.Flat, LineJoin = PenLineJoin.Round };
                     var g = new StreamGeometry();
                     using (var ctx = g.Open())
@@ -247,14 +247,14 @@ public static class WindowsRenderer
                 double size=o.Style.FontSize*1.8;
                 dc.DrawGeometry(brush,null,Polygon([new PointD(p.X+size*.4,p.Y+size*.8) ,new PointD(p.X+size*.25,p.Y+size*1.4),new PointD(p.X+size*.75,p.Y+size*.8)]));
                 dc.DrawEllipse(brush,null,new Point(p.X+size/2,p.Y+size/2),size/2,size/2);
-                var ft=TextLayout.Make(o.Stamp,TextLayout.Format(o.Style.FontSize,RgbaColor.White),o.Style.FontSize,double.PositiveInfinity);
+                var ft=TextLayout.Make(o.Stamp,TextLayout.BrushOf(o.Style.FontSize,RgbaColor.White),o.Style.FontSize,double.PositiveInfinity);
                 dc.DrawText(ft,new Point(p.X+(size-ft.Width)/2,p.Y+(size-ft.Height)/2));
-                var note=TextLayout.Make(o.Text,TextLayout.Format(o.Style.FontSize*.7,o.Style.Color),o.Style.FontSize*.7,double.PositiveInfinity);
+                var note=TextLayout.Make(o.Text,TextLayout.BrushOf(o.Style.FontSize*.7,o.Style.Color),o.Style.FontSize*.7,double.PositiveInfinity);
                 dc.DrawText(note,new Point(p.X+size+8,p.Y+size*.5-o.Style.FontSize*.5));
                 break;
         }
     }
-    private static Color withAlpha(this Color c, double a) => Color.FromArgb((byte)Math.Round(a*255), c.R,c.G,c.B);
+    private static Color WithAlpha(this Color c, double a) => Color.FromArgb((byte)Math.Round(a*255), c.R,c.G,c.B);
     public static Geometry Polygon(PointD[] points)
     {
         // Expects at least one point. The figure is closed and filled.
