@@ -229,7 +229,7 @@ public sealed class DocumentHistory {
     public void Commit(string name, RalberelDocument next) {
         next.Validate(); var b = RalberelJson.WriteDocument(next);
         // An unchanged document adds no undo step and keeps the redo list.
-        if (b.AsSpan().SequenceEqual((RalberelJson.WriteDocument(current)))) return;
+        if (b.AsSpan().SequenceEqual(RalberelJson.WriteDocument(current))) return;
         past.Add(Make(name, current)); current = RalberelJson.ReadDocument(b); future.Clear();
         while (past.Count > 100 || past.Sum(e => (long)e.Bytes) > 32L * 1024 * 1024) past.RemoveAt(0);
     }

@@ -190,7 +190,7 @@ public sealed class UpdateCoordinator : IDisposable
             // The write probes confirm that both the root and the current directories are writable
             // before exiting. DeleteOnClose removes each probe file.
             using (var rootWriteProbe = new FileStream(
-                Path.Combine(rootDirectory, $"{".ralberel-update-write-probe-"}{Guid.NewGuid():N}"),
+                Path.Combine(rootDirectory, $".ralberel-update-write-probe-{Guid.NewGuid():N}"),
                 FileMode.CreateNew,
                 FileAccess.Write,
                 FileShare.None,
@@ -199,7 +199,7 @@ public sealed class UpdateCoordinator : IDisposable
             var currentDirectory = VelopackLocator.Current.AppContentDir
                 ?? throw new InvalidOperationException("Current application directory unavailable.");
             using (var currentWriteProbe = new FileStream(
-                Path.Combine(currentDirectory, $"{".ralberel-update-write-probe-"}{Guid.NewGuid():N}"),
+                Path.Combine(currentDirectory, $".ralberel-update-write-probe-{Guid.NewGuid():N}"),
                 FileMode.CreateNew,
                 FileAccess.Write,
                 FileShare.None,

@@ -45,25 +45,24 @@ public sealed class Preferences
     /// </summary>
     public void Validate()
     {
-        var preferences = this;
-        if (!double.IsFinite(preferences.Style.Width) || preferences.Style.Width < 1 || preferences.Style.Width > 64 ||
-            !double.IsFinite(preferences.Style.FontSize) || preferences.Style.FontSize < .1 || preferences.Style.FontSize > 512 ||
-            !preferences.Style.Color.IsValid) throw new InvalidDataException("樣式設定無效。");
+        if (!double.IsFinite(Style.Width) || Style.Width < 1 || Style.Width > 64 ||
+            !double.IsFinite(Style.FontSize) || Style.FontSize < .1 || Style.FontSize > 512 ||
+            !Style.Color.IsValid) throw new InvalidDataException("樣式設定無效。");
         // Every tool key must be one ASCII letter and no two may match ignoring case; a duplicate
         // shrinks the distinct count below the dictionary count.
-        if (preferences.ToolKeys.Values.Any(s => s.Length != 1 || !char.IsAsciiLetter(s[0])) ||
-            preferences.ToolKeys.Values.Distinct(StringComparer.OrdinalIgnoreCase).Count() != preferences.ToolKeys.Count)
+        if (ToolKeys.Values.Any(s => s.Length != 1 || !char.IsAsciiLetter(s[0])) ||
+            ToolKeys.Values.Distinct(StringComparer.OrdinalIgnoreCase).Count() != ToolKeys.Count)
             throw new InvalidDataException("工具快捷鍵設定無效。");
         // When only the letter form of the global shortcut is stored, derive the virtual key from
         // its uppercase letter and fix the modifiers to 7.
-        if (preferences.GlobalCaptureVirtualKey == 0 && preferences.GlobalCaptureKey.Length == 1 && char.IsAsciiLetter(preferences.GlobalCaptureKey[0]))
+        if (GlobalCaptureVirtualKey == 0 && GlobalCaptureKey.Length == 1 && char.IsAsciiLetter(GlobalCaptureKey[0]))
         {
-            preferences.GlobalCaptureVirtualKey = char.ToUpperInvariant(preferences.GlobalCaptureKey[0]);
-            preferences.GlobalCaptureModifiers = 7u;
+            GlobalCaptureVirtualKey = char.ToUpperInvariant(GlobalCaptureKey[0]);
+            GlobalCaptureModifiers = 7u;
         }
         // A zero virtual key means no global shortcut, so validation is skipped for it.
-        if (preferences.GlobalCaptureVirtualKey != 0 && BackgroundDecisions.ShortcutError(
-                preferences.GlobalCaptureVirtualKey, preferences.GlobalCaptureModifiers, preferences.ToolKeys.Values) is { } error)
+        if (GlobalCaptureVirtualKey != 0 && BackgroundDecisions.ShortcutError(
+                GlobalCaptureVirtualKey, GlobalCaptureModifiers, ToolKeys.Values) is { } error)
             throw new InvalidDataException("全域快捷鍵無效：" + error);
     }
 

@@ -14,7 +14,7 @@ public sealed class WindowsCaptureService : ICaptureService
     private bool busy;
     private Task<byte[]>? pendingWindowCapture;
 
-    public async Task<byte[]> CaptureAsync(CaptureMode mode, Window owner, CancellationToken ct = default)
+    public async Task<byte[]?> CaptureAsync(CaptureMode mode, Window owner, CancellationToken ct = default)
     {
         // Only one capture runs at a time. The finally block resets the flag on every exit path,
         // including cancellation, picker dismissal and timeout.
@@ -37,7 +37,7 @@ public sealed class WindowsCaptureService : ICaptureService
                 var picker = new WindowPicker(owner);
                 if (picker.ShowDialog() != true || picker.Selected == 0)
                 {
-                    return null!;
+                    return null;
                 }
                 // The 180 ms pause gives the hidden owner time to leave the screen before pixels
                 // are read. Cancelling during the delay still runs the finally block, which shows
@@ -76,7 +76,7 @@ public sealed class WindowsCaptureService : ICaptureService
             // Cancellation closes the modal overlay through its dispatcher. ShowDialog then
             // returns without a selection, and the method returns as a dismissal.
             using var tie = ct.Register(() => overlay.Dispatcher.BeginInvoke(overlay.Close));
-            if (overlay.ShowDialog() != true || overlay.Selection is not { } region) return null!;
+            if (overlay.ShowDialog() != true || overlay.Selection is not { } region) return null;
             // The selection is in image pixels, clamped to the monitor bounds in RegionOverlay, so
             // the crop stays inside the decoded bitmap.
             var crop = new CroppedBitmap(image, region);
