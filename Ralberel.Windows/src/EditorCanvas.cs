@@ -299,5 +299,5 @@ public sealed class EditorCanvas : FrameworkElement
  /// still held in Document.Objects.
  /// </summary>
  static Annotation Clone(Annotation a)=>System.Text.Json.JsonSerializer.Deserialize<Annotation>(System.Text.Json.JsonSerializer.Serialize(a))!;
- static AnnotationStyle Clone(AnnotationStyle s)=>new(){Color=s.Color,Width=s.Width,FontSize=s.FontSize,Filled=s.Filled};
+ internal static AnnotationStyle Clone(AnnotationStyle s)=>new(){Color=s.Color,Width=s.Width,FontSize=s.FontSize,Filled=s.Filled};
 }

@@ -155,7 +155,7 @@ public sealed partial class MainWindow
         var launchChanged = next.LaunchAtLogin != preferences.LaunchAtLogin;
         if (!Guard(() => next.Save(PreferencesPath))) return;
         preferences = next;
-        canvas.CurrentStyle = CopyStyle(preferences.Style);
+        canvas.CurrentStyle = EditorCanvas.Clone(preferences.Style);
         // The toolbar is rebuilt so its style choices and tool tips show the new values.
         toolbar.Children.Clear();
         BuildToolbar();

@@ -56,7 +56,7 @@ public sealed partial class MainWindow : Window
         // A bad preferences file throws here and reaches Program's message as it is.
         preferences = Preferences.Load(PreferencesPath);
         Title = "Ralberel"; Width = 1200; Height = 800; MinWidth = 640; MinHeight = 420;
-        canvas.CurrentStyle = CopyStyle(preferences.Style);
+        canvas.CurrentStyle = EditorCanvas.Clone(preferences.Style);
         InitializeFiles();
         InitializeCapture();
         AddMenuItem(EditorIcons.Settings, "設定…", OpenSettings);
@@ -181,12 +181,10 @@ public sealed partial class MainWindow : Window
 
     void SetStyle(Action<AnnotationStyle> change)
     {
-        var style = CopyStyle(canvas.CurrentStyle);
+        var style = EditorCanvas.Clone(canvas.CurrentStyle);
         change(style);
         canvas.CurrentStyle = style;
     }
-
-    static AnnotationStyle CopyStyle(AnnotationStyle s) => new() { Color = s.Color, Width = s.Width, FontSize = s.FontSize, Filled = s.Filled };
 
     void BuildCropBar()
     {
@@ -420,7 +418,7 @@ public sealed partial class MainWindow : Window
             CommitDocument("編輯文字", next);
         }
         else if (text.Length > 0)
-            AddAnnotation("新增文字", new Annotation { Tool = ToolKind.Text, Points = [editingPoint], Text = text, Style = CopyStyle(canvas.CurrentStyle) });
+            AddAnnotation("新增文字", new Annotation { Tool = ToolKind.Text, Points = [editingPoint], Text = text, Style = EditorCanvas.Clone(canvas.CurrentStyle) });
     }
 
     void OnKey(object sender, KeyEventArgs e)
